@@ -25,6 +25,8 @@ public sealed class App : Application
     private readonly HotkeyManager _hotkeys = new();
     private AppSettings _settings = AppSettings.Load();
     private SettingsWindow? _settingsWindow;
+    private VideoRecorder? _recorder;
+    private bool _recordingGif;
 
     private App(string[] args)
     {
@@ -53,10 +55,13 @@ public sealed class App : Application
         menu.Items.Add("Bereich aufnehmen", null, (_, _) => CaptureRegion());
         menu.Items.Add("Ganzer Bildschirm", null, (_, _) => CaptureFullScreen());
         menu.Items.Add("Fenster aufnehmen", null, (_, _) => CaptureWindow());
+        menu.Items.Add("Bereich als Video", null, (_, _) => ToggleRecording(gif: false));
+        menu.Items.Add("Bereich als GIF", null, (_, _) => ToggleRecording(gif: true));
         menu.Items.Add("Zwischenablage hochladen", null, (_, _) => UploadClipboard());
         menu.Items.Add(new Forms.ToolStripSeparator());
         menu.Items.Add(_recentMenu);
         menu.Items.Add("Einstellungen …", null, (_, _) => ShowSettings());
+        menu.Items.Add("Programmordner öffnen", null, (_, _) => FfmpegMissingWindow.OpenProgramFolder());
         menu.Items.Add("Beenden", null, (_, _) => Quit());
         menu.Opening += (_, _) => FillRecentMenu();
         return menu;
@@ -68,6 +73,8 @@ public sealed class App : Application
         _hotkeys.Register(keys.CaptureRegion, CaptureRegion);
         _hotkeys.Register(keys.CaptureFullScreen, CaptureFullScreen);
         _hotkeys.Register(keys.CaptureWindow, CaptureWindow);
+        _hotkeys.Register(keys.RecordRegion, () => ToggleRecording(gif: false));
+        _hotkeys.Register(keys.RecordGif, () => ToggleRecording(gif: true));
         _hotkeys.Register(keys.UploadClipboard, UploadClipboard);
     }
 
@@ -97,6 +104,74 @@ public sealed class App : Application
             ShowBalloon("Es ist kein Fenster im Vordergrund.", Forms.ToolTipIcon.Warning);
         }
     }
+
+    /// <summary>Startet eine Aufnahme oder beendet die laufende und lädt sie hoch.</summary>
+    private async void ToggleRecording(bool gif)
+    {
+        if (_recorder is not null)
+        {
+            await StopRecordingAsync();
+            return;
+        }
+
+        var ffmpeg = VideoRecorder.FindFfmpeg(_settings.FfmpegPath);
+        if (ffmpeg is null)
+        {
+            FfmpegMissingWindow.Show();
+            return;
+        }
+
+        var (region, frozen) = RegionSelector.SelectRegion();
+        frozen?.Dispose();
+        if (region is not { } selection) return;
+
+        try
+        {
+            _recorder = VideoRecorder.Start(ffmpeg, selection, _settings.VideoFrameRate);
+        }
+        catch (Exception ex)
+        {
+            ShowBalloon(ex.Message, Forms.ToolTipIcon.Error);
+            return;
+        }
+        _recordingGif = gif;
+        _trayIcon.Icon = TrayIcons.Recording;
+        _trayIcon.Text = TrayText;
+    }
+
+    private async Task StopRecordingAsync()
+    {
+        var recorder = _recorder!;
+        _recorder = null;
+        _trayIcon.Icon = TrayIcons.Idle;
+        _trayIcon.Text = TrayText;
+
+        string video;
+        try
+        {
+            video = await recorder.StopAsync();
+        }
+        catch (Exception ex)
+        {
+            ShowBalloon("Aufnahme fehlgeschlagen: " + ex.Message, Forms.ToolTipIcon.Error);
+            return;
+        }
+
+        try
+        {
+            // Disposed here as well, since a failed upload may not have reached the stream.
+            await using var file = File.OpenRead(video);
+            await UploadAsync(file, FileName("mp4"), _recordingGif);
+        }
+        finally
+        {
+            File.Delete(video);
+        }
+    }
+
+    private string TrayText => _recorder is null
+        ? Title
+        : $"{Title} – Aufnahme läuft. Beenden mit dem Aufnahme-Tastenkürzel oder im Menü";
 
     private async void UploadClipboard()
     {
@@ -171,7 +246,7 @@ public sealed class App : Application
         }
         finally
         {
-            _trayIcon.Text = Title;
+            _trayIcon.Text = TrayText;
         }
     }
 
@@ -274,6 +349,8 @@ public sealed class App : Application
 
     private void Quit()
     {
+        // Sends ffmpeg its q at once, so no recording outlives the program.
+        _ = _recorder?.StopAsync();
         _hotkeys.Dispose();
         _trayIcon.Visible = false;
         _trayIcon.Dispose();
