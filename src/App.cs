@@ -141,7 +141,7 @@ public sealed class App : Application
 
     private async Task StopRecordingAsync()
     {
-        var recorder = _recorder!;
+        var (recorder, gif) = (_recorder!, _recordingGif);
         _recorder = null;
         _trayIcon.Icon = TrayIcons.Idle;
         _trayIcon.Text = TrayText;
@@ -161,7 +161,7 @@ public sealed class App : Application
         {
             // Disposed here as well, since a failed upload may not have reached the stream.
             await using var file = File.OpenRead(video);
-            await UploadAsync(file, FileName("mp4"), _recordingGif);
+            await UploadAsync(file, FileName("mp4"), gif);
         }
         finally
         {
