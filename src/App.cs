@@ -25,8 +25,7 @@ public sealed class App : Application
     private readonly HotkeyManager _hotkeys = new();
     private AppSettings _settings = AppSettings.Load();
     private SettingsWindow? _settingsWindow;
-    private VideoRecorder? _recorder;
-    private bool _recordingGif;
+    private (VideoRecorder Recorder, bool Gif)? _recording;
 
     private App(string[] args)
     {
@@ -108,7 +107,7 @@ public sealed class App : Application
     /// <summary>Startet eine Aufnahme oder beendet die laufende und lädt sie hoch.</summary>
     private async void ToggleRecording(bool gif)
     {
-        if (_recorder is not null)
+        if (_recording is not null)
         {
             await StopRecordingAsync();
             return;
@@ -127,22 +126,21 @@ public sealed class App : Application
 
         try
         {
-            _recorder = VideoRecorder.Start(ffmpeg, selection, _settings.VideoFrameRate);
+            _recording = (VideoRecorder.Start(ffmpeg, selection, _settings.VideoFrameRate), gif);
         }
         catch (Exception ex)
         {
             ShowBalloon(ex.Message, Forms.ToolTipIcon.Error);
             return;
         }
-        _recordingGif = gif;
         _trayIcon.Icon = TrayIcons.Recording;
         _trayIcon.Text = TrayText;
     }
 
     private async Task StopRecordingAsync()
     {
-        var (recorder, gif) = (_recorder!, _recordingGif);
-        _recorder = null;
+        var (recorder, gif) = _recording!.Value;
+        _recording = null;
         _trayIcon.Icon = TrayIcons.Idle;
         _trayIcon.Text = TrayText;
 
@@ -169,7 +167,7 @@ public sealed class App : Application
         }
     }
 
-    private string TrayText => _recorder is null
+    private string TrayText => _recording is null
         ? Title
         : $"{Title} – Aufnahme läuft. Beenden mit dem Aufnahme-Tastenkürzel oder im Menü";
 
@@ -350,7 +348,7 @@ public sealed class App : Application
     private void Quit()
     {
         // Sends ffmpeg its q at once, so no recording outlives the program.
-        _ = _recorder?.StopAsync();
+        _ = _recording?.Recorder.StopAsync();
         _hotkeys.Dispose();
         _trayIcon.Visible = false;
         _trayIcon.Dispose();

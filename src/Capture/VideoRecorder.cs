@@ -24,9 +24,11 @@ public sealed class VideoRecorder
     /// <summary>Der eingetragene Pfad, sonst ffmpeg.exe neben shotbox.exe, sonst im Suchpfad; null, wenn nirgends.</summary>
     public static string? FindFfmpeg(string configuredPath)
     {
-        if (!string.IsNullOrWhiteSpace(configuredPath) && File.Exists(configuredPath.Trim()))
+        // settings.json may hold null here despite the type.
+        var configured = (configuredPath ?? "").Trim();
+        if (configured != "" && File.Exists(configured))
         {
-            return Path.GetFullPath(configuredPath.Trim());
+            return Path.GetFullPath(configured);
         }
 
         var candidates = new[] { AppContext.BaseDirectory }
