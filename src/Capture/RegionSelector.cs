@@ -175,10 +175,9 @@ public sealed class RegionSelector : Form
 
         // Die lokale Auswahl in Koordinaten des Virtuellen Bildschirms umrechnen,
         // der auch links oder oben negativ beginnen kann.
-        var offset = _virtualBounds.Location;
         // Example: with the virtual screen starting at -1920, 0, a local left of 100 becomes
         // -1820.
-        local.Offset(offset);
+        local.Offset(_virtualBounds.Location);
         Selection = local;
         Close();
     }
